@@ -2,6 +2,7 @@ using Cognex.VisionPro;
 using Cognex.VisionPro.Implementation;
 using MVSDK;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
@@ -99,13 +100,16 @@ namespace GarsaLio
 		[NonSerialized]
 		private int _GrabTimeout = 2000;
 
+		// How many tools use each open camera handle, since copies share it.
+		private static readonly Dictionary<int, int> _CameraUsers = new Dictionary<int, int>();
+
 		[DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
 		public static extern void CopyMemory(IntPtr Destination, IntPtr Source, int Length);
 
 		~BrireRo()
 		{
-			// Setting the handle to 0 through the property closes the camera and frees the
-			// unmanaged buffer when the tool is collected.
+			// Setting the handle to 0 through the property closes the camera, once no copy uses it,
+			// and frees the unmanaged buffer when the tool is collected.
 			CameraHandle = 0;
 		}
 
@@ -122,9 +126,16 @@ namespace GarsaLio
 			_AnalogGain = otherTool._AnalogGain;
 			_ExposureTime = otherTool._ExposureTime;
 			_GrabTimeout = otherTool._GrabTimeout;
+			_InitMethod = otherTool._InitMethod;
+			_sCameraName = otherTool._sCameraName;
+			_sCameraSn = otherTool._sCameraSn;
 			// The copy shares the camera handle with the original, so both refer to the same open
-			// device.
-			_hCamera = otherTool._hCamera;
+			// device, and grabs into its own buffer and images.
+			CameraHandle = otherTool._hCamera;
+			if (_hCamera > 0)
+			{
+				_CameraInitDetails();
+			}
 		}
 
 		protected BrireRo(SerializationInfo info, StreamingContext context) : base(info, context)
@@ -206,13 +217,21 @@ namespace GarsaLio
 				if (_hCamera != value)
 				{
 					// Only a positive handle owns an open camera and the image buffer, so both are
-					// freed before the new handle is stored. A handle of 0 means nothing is open.
+					// freed before the new handle is stored, the camera once no copy uses it. A
+					// handle of 0 means nothing is open.
 					if (_hCamera > 0)
 					{
-						MvApi.CameraUnInit(_hCamera);
+						if (CountCameraUser(_hCamera, -1) == 0)
+						{
+							MvApi.CameraUnInit(_hCamera);
+						}
 						Marshal.FreeHGlobal(_ImageBuffer);
 					}
 					_hCamera = value;
+					if (_hCamera > 0)
+					{
+						CountCameraUser(_hCamera, 1);
+					}
 					OnChanged(SfCameraHandle);
 				}
 			}
@@ -523,6 +542,18 @@ namespace GarsaLio
 			return false;
 		}
 
+		// Finalizers run on their own thread, so the count is locked.
+		private static int CountCameraUser(int handle, int change)
+		{
+			lock (_CameraUsers)
+			{
+				int users;
+				_CameraUsers.TryGetValue(handle, out users);
+				_CameraUsers[handle] = users + change;
+				return users + change;
+			}
+		}
+
 		public void ScanCameras()
 		{
 			MvApi.CameraEnumerateDevice(out m_tCameraDevInfoList);
@@ -556,8 +587,8 @@ namespace GarsaLio
 				}
 				handle = InitCameraBySn(CameraSn);
 			}
-			// Assigning the handle closes a camera that was open before, even when the new open
-			// fails.
+			// Assigning the handle lets go of a camera that was open before, even when the new
+			// open fails.
 			CameraHandle = handle;
 			if (handle > 0)
 			{
@@ -645,6 +676,12 @@ namespace GarsaLio
 				// its frames take the 8-bit grey copy path.
 				MvApi.CameraSetIspOutFormat(_hCamera, 17301505u);
 			}
+			// Settings saved with the tool or made before the camera was open reach it now.
+			MvApi.CameraSetAeState(_hCamera, _AutoExposure ? 1u : 0u);
+			MvApi.CameraSetExposureTime(_hCamera, _ExposureTime);
+			MvApi.CameraSetAnalogGain(_hCamera, _AnalogGain);
+			MvApi.CameraSetOutPutIOMode(_hCamera, 0, _OutIO0Mode == 0 ? 1 : 3);
+			MvApi.CameraSetIOState(_hCamera, 0, (uint)_OutIO0State);
 			MvApi.CameraPlay(_hCamera);
 			tSdkCameraDevInfo devInfo = default(tSdkCameraDevInfo);
 			MvApi.CameraGetEnumInfo(_hCamera, ref devInfo);

@@ -140,8 +140,11 @@ namespace GarsaLio.Tests
 		public void SettingsReachTheOpenCamera()
 		{
 			UseCameras(4, Colour);
-			BrireRo tool = new BrireRo();
+			BrireRo tool = new BrireRo { AnalogGain = 2, OutIO0State = 2 };
 			tool.Run();
+			Camera camera = MvApi.Opened[tool.CameraHandle];
+			// What was set before the camera was open reaches it when it opens.
+			Assert.Equal(new object[] { 2, 2u }, new object[] { camera.AnalogGain, camera.OutIOState });
 			tool.ExposureTime = 1234.5;
 			tool.AnalogGain = 3;
 			tool.AutoExposure = true;
@@ -153,7 +156,6 @@ namespace GarsaLio.Tests
 			MvApi.Opened[tool.CameraHandle].Triggered = 5;
 			tool.CameraTriggerMode = 9;
 			Assert.Equal(2, tool.CameraTriggerMode);
-			Camera camera = MvApi.Opened[tool.CameraHandle];
 			Assert.Equal(new object[] { 1234.5, 3, 1u, 3, 1u, 2, 0 }, new object[] { camera.ExposureTime, camera.AnalogGain, camera.AeState, camera.OutIOMode, camera.OutIOState, camera.TriggerMode, camera.Triggered });
 		}
 
@@ -229,11 +231,15 @@ namespace GarsaLio.Tests
 		[Fact]
 		public void CloneCarriesTheSettingsAndTheCameraHandle()
 		{
-			UseCameras(4, Colour);
-			BrireRo tool = new BrireRo { ExposureTime = 800, AnalogGain = 2, OutIO0Mode = 1, CopyTwice = true };
+			UseCameras(4, Colour, Mono);
+			BrireRo tool = new BrireRo { InitMethod = 2, CameraSn = "M-2", ExposureTime = 800, AnalogGain = 2, OutIO0Mode = 1, CopyTwice = true };
 			tool.Run();
 			BrireRo copy = (BrireRo)((ICloneable)tool).Clone();
-			Assert.Equal(new object[] { 800.0, 2, 1, true, tool.CameraHandle }, new object[] { copy.ExposureTime, copy.AnalogGain, copy.OutIO0Mode, copy.CopyTwice, copy.CameraHandle });
+			Assert.Equal(new object[] { 2, "M-2", 800.0, 2, 1, true, tool.CameraHandle }, new object[] { copy.InitMethod, copy.CameraSn, copy.ExposureTime, copy.AnalogGain, copy.OutIO0Mode, copy.CopyTwice, copy.CameraHandle });
+			// The copy grabs on the shared camera, which stays open for it when the original lets go.
+			tool.CameraHandle = 0;
+			copy.Run();
+			Assert.Equal(CogToolResultConstants.Accept, copy.RunStatus.Result);
 		}
 	}
 }
