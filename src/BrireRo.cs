@@ -432,13 +432,10 @@ namespace GarsaLio
 				{
 					// The source pixel is stored as blue, green, red; the code splits it into
 					// three separate planes.
-					byte redValue = source[2];
-					byte greenValue = source[1];
-					byte blueValue = source[0];
+					*red++ = source[2];
+					*green++ = source[1];
+					*blue++ = source[0];
 					source += 3;
-					*red++ = redValue;
-					*green++ = greenValue;
-					*blue++ = blueValue;
 				}
 				// Source rows are packed at width*3 bytes, while each destination plane advances
 				// by its own stride, which may include padding.
